@@ -1,0 +1,9 @@
+using System;
+
+namespace Garvovex.Printing.Sense.Service.Model
+{
+    public class ExportObjectResponse
+    {
+        public Guid RequestId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garvovex.Printing.Sense.Service.Model
+{
+    public class QLocaleInfo
+    {
+        public string qCollation { get; set; }
+    }
+}

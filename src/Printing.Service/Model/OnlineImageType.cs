@@ -1,0 +1,7 @@
+namespace Garvovex.Printing.Sense.Service.Model
+{
+    public enum OnlineImageType
+    {
+        Png = 0,
+    }
+}
