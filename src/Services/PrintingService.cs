@@ -56,7 +56,7 @@ namespace Garvovex.Printing.Sense.Service.Services
             ImageType imageType;
             switch (config.ImageOutput.OutFormat)
             {
-                case OnlineExportFormatType.Png:
+                case OnlineImageType.Png:
                     imageType = ImageType.Png;
                     break;
 

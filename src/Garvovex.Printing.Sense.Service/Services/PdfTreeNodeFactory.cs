@@ -8,6 +8,7 @@ using Garvovex.Sense.Common.Communication.REST.Server;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ImageType = Garvovex.Printing.Sense.Core.ImageType;
 
 namespace Garvovex.Printing.Sense.Service.Services
 {

@@ -13,6 +13,7 @@ using Garvovex.Printing.Sense.Service.Services;
 using Garvovex.Sense.Common.Communication.REST.Server;
 using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.Logging;
+using ImageType = Garvovex.Printing.Sense.Service.Model.ImageType;
 
 namespace Garvovex.Printing.Sense.Service.Controllers
 {

@@ -167,8 +167,9 @@ namespace Garvovex.Printing.Sense.Service
                     actualArgs.Add($"{ConfigValues.Get(arg)}");
                 }
             }
-            options = new Options();
-            return Parser.Default.ParseArguments(actualArgs.ToArray(), options);
+            var parsed = Parser.Default.ParseArguments<Options>(actualArgs.ToArray()) as Parsed<Options>;
+            options = (parsed ?? (Parsed<Options>)Parser.Default.ParseArguments<Options>(new string[0])).Value;
+            return parsed != null;
         }
 
         public bool Stop()
@@ -259,6 +260,7 @@ namespace Garvovex.Printing.Sense.Service
         {
             try
             {
+                AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
                 var innerArgs = new List<string>();
                 var isDesktop = false;
                 HostFactory.Run(

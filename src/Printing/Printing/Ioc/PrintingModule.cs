@@ -40,8 +40,8 @@ namespace Garvovex.Printing.Sense.Service.Ioc
                 builder.RegisterType<ServerMode.RestServer>().As<IRestServer>();
                 builder.RegisterType<SettingsHandler>().SingleInstance().AsImplementedInterfaces();
                 builder.RegisterType<ServerSetup>().SingleInstance().AsImplementedInterfaces();
+                builder.RegisterType<QrsNotifier>().SingleInstance().As<IQrsNotifier>();
             }
-            builder.RegisterType<QrsNotifier>().SingleInstance().As<IQrsNotifier>();
             builder.RegisterType<LogVerbositySettingConverter>().SingleInstance().AsImplementedInterfaces();
             builder.RegisterModule(new Sense.Mashup.Module(
                 _options.IsDesktopMode, _options.ProxyUrl, _options.StoragePath, _options.Host, _options.Port, 
