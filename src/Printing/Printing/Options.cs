@@ -6,6 +6,11 @@ namespace Garvovex.Printing.Sense.Service
 {
     public class Options
     {
+        public Options()
+        {
+            StoragePath = null;
+        }
+
         [Option("host", HelpText = "Hostname", Default = "localhost")]
         public string Host { get; set; }
 

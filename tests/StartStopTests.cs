@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Garvovex.Sense.Logging;
+using Xunit;
+
+namespace Garvovex.Printing.Sense.Service.Tests
+{
+    public class StartStopTests
+    {
+        private static string ReadLog(string folder, string facility)
+        {
+            var file = Path.Combine(folder, facility + ".log");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        [Fact]
+        public void DesktopStartIsRefusedByTheLicence()
+        {
+            var folder = TestHost.NewFolder();
+            var starter = new Starter();
+
+            var started = starter.Start(new[] { "--desktop", "--port", "4899", "--log-path", folder, "--proxy-url", "http://localhost:4848/" });
+
+            Assert.False(started);
+            Assert.True(starter.Options.IsDesktopMode);
+            Assert.Contains("Failed to start server", ReadLog(folder, "Service"));
+        }
+
+        [Fact]
+        public void ServerStartWaitsForCertificatesAndStops()
+        {
+            var folder = TestHost.NewFolder();
+            var starter = new Starter();
+
+            Assert.True(starter.Start(new[] { "--port", "4899", "--log-path", folder }));
+            Assert.Contains("The service is waiting for certificates", ReadLog(folder, "System"));
+
+            Assert.True(starter.Stop());
+            Assert.Contains("The service has stopped", ReadLog(folder, "Service"));
+        }
+
+        [Fact]
+        public void BadArgumentsStartWithTheDefaults()
+        {
+            var defaultLogs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Garvovex", "Log");
+            var starter = new Starter();
+
+            Assert.True(starter.Start(new[] { "--port", "abc", "--desktop" }));
+            starter.Stop();
+
+            Assert.Equal(4899, starter.Options.Port);
+            Assert.True(starter.Options.IsServerMode);
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "QSExport"), starter.Options.StoragePath);
+            Assert.Contains("Some arguments could not be parsed.", ReadLog(defaultLogs, "System"));
+        }
+
+        [Fact]
+        public async Task ToggleDisablesOnlyTheExportRoutes()
+        {
+            using (var host = new TestHost(desktop: true))
+            {
+                Assert.Equal("true", await host.Client.GetStringAsync("printing/alive"));
+
+                Assert.Equal("true", await host.Client.GetStringAsync("printing/toggle"));
+                var disabled = await host.Post("printing/export/object/image?requestId=" + Guid.NewGuid(), "{}");
+                Assert.Equal(HttpStatusCode.ServiceUnavailable, disabled.StatusCode);
+                Assert.Equal("service disabled", await disabled.Content.ReadAsStringAsync());
+                Assert.Equal("false", await host.Client.GetStringAsync("printing/alive"));
+
+                await host.Client.GetStringAsync("printing/toggle");
+                var enabled = await host.Post("printing/export/object/image?requestId=" + Guid.NewGuid(), "{}");
+                Assert.NotEqual(HttpStatusCode.ServiceUnavailable, enabled.StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task CrossOriginRequestsGetTheCorsHeaders()
+        {
+            using (var host = new TestHost(desktop: true))
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "printing/alive");
+                request.Headers.Add("Origin", "http://localhost:4848");
+                var response = await host.Client.SendAsync(request);
+                Assert.Equal("*", string.Join(",", response.Headers.GetValues("Access-Control-Allow-Origin")));
+
+                var preflight = new HttpRequestMessage(HttpMethod.Options, "printing/export/story/pdf");
+                preflight.Headers.Add("Origin", "http://localhost:4848");
+                preflight.Headers.Add("Access-Control-Request-Method", "POST");
+                var answer = await host.Client.SendAsync(preflight);
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                Assert.Equal("POST", string.Join(",", answer.Headers.GetValues("Access-Control-Allow-Methods")));
+            }
+        }
+    }
+}
