@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -40,6 +41,24 @@ namespace Garvovex.Printing.Sense.Service.Tests
 
             Assert.True(starter.Stop());
             Assert.Contains("The service has stopped", ReadLog(folder, "Service"));
+        }
+
+        [Fact]
+        public void ServerStartArchivesTheLogsOfTheLastRun()
+        {
+            var folder = TestHost.NewFolder();
+            var args = new[] { "--port", "4899", "--log-path", folder };
+            var first = new Starter();
+            first.Start(args);
+            first.Stop();
+
+            var second = new Starter();
+            second.Start(args);
+            second.Stop();
+
+            var archived = Directory.GetFiles(Path.Combine(folder, "Archive"), "Service.log", SearchOption.AllDirectories).Single();
+            Assert.Contains("The service has stopped", File.ReadAllText(archived));
+            Assert.Single(ReadLog(folder, "Service").Split('\n'), line => line.Contains("The service is starting"));
         }
 
         [Fact]

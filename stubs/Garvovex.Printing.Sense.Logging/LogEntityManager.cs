@@ -1,7 +1,8 @@
 // Stand-in for the maker's Garvovex.Printing.Sense.Logging library: archiving of old log files and the system log.
 using System;
-using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Autofac;
 using Garvovex.Sense.Logging;
@@ -24,7 +25,7 @@ namespace Garvovex.Printing.Sense.Logging
         private const long MaxLogFileSize = 10 * 1024 * 1024;
         private readonly GarvovexSenseService _service;
         private readonly QSLogManager _logManager;
-        private readonly DateTime _startTimeUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime();
+        private readonly DateTime _startTimeUtc = DateTime.UtcNow;
         private Timer _listener;
 
         public LogEntityManager(GarvovexSenseService service, QSLogManager logManager)
@@ -33,12 +34,17 @@ namespace Garvovex.Printing.Sense.Logging
             _logManager = logManager;
         }
 
-        public void ScanForLogs() => Archive(file => File.GetLastWriteTimeUtc(file) < _startTimeUtc);
+        public void ScanForLogs() => Archive(file => FirstEntryTimeUtc(file) < _startTimeUtc);
 
         public void StartLogListener() =>
             _listener = new Timer(_ => Archive(file => new FileInfo(file).Length > MaxLogFileSize), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
 
         public void Dispose() => _listener?.Dispose();
+
+        private static DateTime FirstEntryTimeUtc(string file) =>
+            DateTime.TryParse(File.ReadLines(file).FirstOrDefault()?.Split('\t')[0], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var time)
+                ? time
+                : File.GetLastWriteTimeUtc(file);
 
         private void Archive(Func<string, bool> isOld)
         {
