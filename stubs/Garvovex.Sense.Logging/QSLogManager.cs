@@ -74,7 +74,7 @@ namespace Garvovex.Sense.Logging
                 }
                 Directory.CreateDirectory(LogFilePath);
                 File.AppendAllText(Path.Combine(LogFilePath, facility + ".log"),
-                    $"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ss.fffZ}\t{Enum.GetName(typeof(QSLogLevel), level)}\t{type?.FullName}\t{message}"
+                    $"{DateTime.UtcNow:o}\t{Enum.GetName(typeof(QSLogLevel), level)}\t{type?.FullName}\t{message}"
                     + (exception == null ? "" : "\t" + exception.ToString().Replace(Environment.NewLine, " | ")) + Environment.NewLine);
             }
         }
