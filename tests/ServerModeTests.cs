@@ -63,8 +63,8 @@ namespace Garvovex.Printing.Sense.Service.Tests
             {
                 Assert.True(starter.Start(new[] { "--port", "4899", "--log-path", folder }));
                 PlaceCertificates();
-                await TestHost.Until(() => Task.FromResult(File.ReadAllText(Path.Combine(folder, "Service.log"))), log => log.Contains("Failed to start server"), 15);
-                Assert.Contains("Garvovex certificates found", File.ReadAllText(Path.Combine(folder, "System.log")));
+                await TestHost.Until(() => Task.FromResult(TestHost.ReadLog(folder, Facility.Service)), log => log.Contains("Failed to start server"), 15);
+                Assert.Contains("Garvovex certificates found", TestHost.ReadLog(folder, Facility.System));
             }
             finally
             {

@@ -11,12 +11,6 @@ namespace Garvovex.Printing.Sense.Service.Tests
 {
     public class StartStopTests
     {
-        private static string ReadLog(string folder, string facility)
-        {
-            var file = Path.Combine(folder, facility + ".log");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
-        }
-
         [Fact]
         public void DesktopStartIsRefusedByTheLicence()
         {
@@ -27,7 +21,7 @@ namespace Garvovex.Printing.Sense.Service.Tests
 
             Assert.False(started);
             Assert.True(starter.Options.IsDesktopMode);
-            Assert.Contains("Failed to start server", ReadLog(folder, "Service"));
+            Assert.Contains("Failed to start server", TestHost.ReadLog(folder, Facility.Service));
         }
 
         [Fact]
@@ -37,10 +31,10 @@ namespace Garvovex.Printing.Sense.Service.Tests
             var starter = new Starter();
 
             Assert.True(starter.Start(new[] { "--port", "4899", "--log-path", folder }));
-            Assert.Contains("The service is waiting for certificates", ReadLog(folder, "System"));
+            Assert.Contains("The service is waiting for certificates", TestHost.ReadLog(folder, Facility.System));
 
             Assert.True(starter.Stop());
-            Assert.Contains("The service has stopped", ReadLog(folder, "Service"));
+            Assert.Contains("The service has stopped", TestHost.ReadLog(folder, Facility.Service));
         }
 
         [Fact]
@@ -58,7 +52,7 @@ namespace Garvovex.Printing.Sense.Service.Tests
 
             var archived = Directory.GetFiles(Path.Combine(folder, "Archive"), "Service.log", SearchOption.AllDirectories).Single();
             Assert.Contains("The service has stopped", File.ReadAllText(archived));
-            Assert.Single(ReadLog(folder, "Service").Split('\n'), line => line.Contains("The service is starting"));
+            Assert.Single(TestHost.ReadLog(folder, Facility.Service).Split('\n'), line => line.Contains("The service is starting"));
         }
 
         [Fact]
@@ -73,7 +67,7 @@ namespace Garvovex.Printing.Sense.Service.Tests
             Assert.Equal(4899, starter.Options.Port);
             Assert.True(starter.Options.IsServerMode);
             Assert.Equal(Path.Combine(Path.GetTempPath(), "QSExport"), starter.Options.StoragePath);
-            Assert.Contains("Some arguments could not be parsed.", ReadLog(defaultLogs, "System"));
+            Assert.Contains("Some arguments could not be parsed.", TestHost.ReadLog(defaultLogs, Facility.System));
         }
 
         [Fact]

@@ -87,9 +87,11 @@ namespace Garvovex.Printing.Sense.Service.Tests
             return (string)status["location"];
         }
 
-        public string Log(Facility facility)
+        public string Log(Facility facility) => ReadLog(Options.LogPath, facility);
+
+        public static string ReadLog(string folder, Facility facility)
         {
-            var file = Path.Combine(Options.LogPath, facility + ".log");
+            var file = Path.Combine(folder, facility + ".log");
             return File.Exists(file) ? File.ReadAllText(file) : "";
         }
 
