@@ -116,6 +116,10 @@ namespace Garvovex.Printing.Sense.Service.Tests
                 sizes.Add(Tuple.Create(Math.Round(chart.Width, 2), Math.Round(chart.Height, 2)));
             }
             Assert.Equal(new[] { Tuple.Create(0.76, 0.4), Tuple.Create(1.0, 0.52), Tuple.Create(1.0, 1.0) }, sizes);
+
+            service.ExportStoryToPdf(JsonConvert.DeserializeObject<ExportPdfRequest>(Story), Guid.NewGuid(), null);
+            var text = capture.Request.Template.Tree.Root.Children[0].Children.OfType<TextNode>().Single();
+            Assert.Equal((768 - 20) / 25.4 / (600 / 96.0), text.FontScale, 4);
         }
 
         [Fact]

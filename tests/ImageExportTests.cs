@@ -141,7 +141,41 @@ namespace Garvovex.Printing.Sense.Service.Tests
             var other = new ReportRequest(Guid.NewGuid(), request.Template, request.Params as System.Collections.Generic.Dictionary<string, string>, new OutputSettings());
             queue.Enqueue(other, null);
             Assert.False(queue.SetResultInfo(other.RequestId, null, ReportRequestStatus.Processing, null));
-            Assert.Null(queue.GetRequestLifetimeInfo(other.RequestId));
+            Assert.Equal(ReportRequestStatus.Queued, queue.GetRequestLifetimeInfo(other.RequestId).Status);
+        }
+
+        [Fact]
+        public void ResponseWaitsUntilTheFirstPassHasSentItsRequests()
+        {
+            var resolver = new ThreadedResolver();
+            var service = new TreeTransformationService(resolver, resolver,
+                new ReportRequestQueue(new Options { ExportRequestExpiration = 60 }, new FileExportStorage(TestHost.NewFolder())), new Options());
+            resolver.Service = service;
+            var tree = new Tree(new ImageDocumentNode());
+            tree.Root.AddChild(new ChartNode());
+
+            service.Process(new ReportRequest(Guid.NewGuid(), new Template(tree), new System.Collections.Generic.Dictionary<string, string>(), new OutputSettings()));
+
+            Assert.False(resolver.ComposedWhileSending);
+            Assert.True(resolver.Composed.Wait(5000));
+        }
+
+        private class ThreadedResolver : IContentNodeResolverFactory, IContentNodeResolver, ICompositionService
+        {
+            public TreeTransformationService Service;
+            public readonly System.Threading.ManualResetEventSlim Composed = new System.Threading.ManualResetEventSlim();
+            public bool ComposedWhileSending;
+
+            public IContentNodeResolver Get(string connectionString) => this;
+
+            public void Process(System.Collections.Generic.IEnumerable<IContentNodeRequest> requests)
+            {
+                var request = (ContentNodeRequest)requests.Single();
+                Task.Run(() => Service.Process(new ContentNodeResponse { TransformationId = request.TransformationId, Template = request.Template, Content = new ImageNode() }));
+                ComposedWhileSending = Composed.Wait(1000);
+            }
+
+            public void Compose(ReportRequest reportRequest) => Composed.Set();
         }
     }
 }

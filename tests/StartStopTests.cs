@@ -22,6 +22,7 @@ namespace Garvovex.Printing.Sense.Service.Tests
             Assert.False(started);
             Assert.True(starter.Options.IsDesktopMode);
             Assert.Contains("Failed to start server", TestHost.ReadLog(folder, Facility.Service));
+            Assert.False(new Starter().Start(new[] { "--desktop", "--port", "70000", "--log-path", folder }));
         }
 
         [Fact]
@@ -53,6 +54,14 @@ namespace Garvovex.Printing.Sense.Service.Tests
             var archived = Directory.GetFiles(Path.Combine(folder, "Archive"), "Service.log", SearchOption.AllDirectories).Single();
             Assert.Contains("The service has stopped", File.ReadAllText(archived));
             Assert.Single(TestHost.ReadLog(folder, Facility.Service).Split('\n'), line => line.Contains("The service is starting"));
+
+            var blocked = TestHost.NewFolder();
+            File.WriteAllText(Path.Combine(blocked, "Service.log"), "2020-01-01T00:00:00Z\tInfo\n");
+            File.WriteAllText(Path.Combine(blocked, "Archive"), "");
+            var third = new Starter();
+            Assert.True(third.Start(new[] { "--port", "4899", "--log-path", blocked }));
+            third.Stop();
+            Assert.Contains("Error trying to scan for existing logs", TestHost.ReadLog(blocked, Facility.System));
         }
 
         [Fact]

@@ -238,8 +238,8 @@ namespace Garvovex.Printing.Sense.Service.Services
             var srcHeight = config.SourceSize.Height;
 
             // source width and height inch
-            int srcWidthInInches = srcWidth / config.SourceSize.Dpi;
-            int srcHeightInInches = config.SourceSize.Height / config.SourceSize.Dpi;
+            float srcWidthInInches = (float)srcWidth / config.SourceSize.Dpi;
+            float srcHeightInInches = (float)config.SourceSize.Height / config.SourceSize.Dpi;
 
             var targetDpi = config.Dpi;
             //target with and height are in mm, then are converted in inches

@@ -17,7 +17,7 @@ namespace Garvovex.Printing.Sense.Service.ServerMode
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var path = request.RequestUri.AbsolutePath.TrimStart('/');
-            if (!_routerActivator.IsListening && path.StartsWith("printing/export"))
+            if (!_routerActivator.IsListening && path.StartsWith("printing/export", System.StringComparison.OrdinalIgnoreCase))
             {
                 var response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
                 {

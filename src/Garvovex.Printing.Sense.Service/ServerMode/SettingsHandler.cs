@@ -39,6 +39,7 @@ namespace Garvovex.Printing.Sense.Service.ServerMode
 
         public void StartListeningForSettingsChanges()
         {
+            NewSettingsReceived -= ApplySettings;
             NewSettingsReceived += ApplySettings;
         }
 

@@ -95,6 +95,7 @@ namespace Garvovex.Printing.Sense.Service.Services
           _completedCache.Set(requestId.ToString(), requestLifetimeInfo, cacheItemPolicy);
           return true;
       }
+      _queue.TryAdd(requestId, queueItem);
       return false;
     }
     private void RemovedCallback(CacheEntryRemovedArguments args)

@@ -29,7 +29,7 @@ namespace Garvovex.Printing.Sense.Service.Services
             var reportRequestWrapper = new ReportRequestWrapper { Request = reportRequest};
             if (_reportMap.TryAdd(reportRequestId, reportRequestWrapper))
             {
-                lock (reportRequest)
+                lock (reportRequestWrapper)
                 {
                     Process(reportRequestWrapper);
                 }

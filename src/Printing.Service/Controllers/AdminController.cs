@@ -20,6 +20,7 @@ namespace Garvovex.Printing.Sense.Service.Controllers
     {
         private readonly IQrsNotifier _qrsNotifier;
         private readonly RouteActivator _routeActivator;
+        private readonly IQSLog _log;
 
         public AdminController(IQSLogManager logManager, IQrsNotifier qrsNotifier, RouteActivator routeActivator)
         {
@@ -35,6 +36,7 @@ namespace Garvovex.Printing.Sense.Service.Controllers
 
             _qrsNotifier = qrsNotifier;
             _routeActivator = routeActivator;
+            _log = logManager.GetLogger(Facility.System, _declaringType);
         }
 
         [HttpPost]
@@ -44,7 +46,7 @@ namespace Garvovex.Printing.Sense.Service.Controllers
             Task.Factory.StartNew(() =>
             {
                 _qrsNotifier.HandleNotifications(changeInfos);
-            }).Catch<Exception>(_ => { });
+            }).Catch<Exception>(ex => _log.Error("Error handling the change notifications", ex));
         }
 
         [HttpGet]
@@ -62,6 +64,6 @@ namespace Garvovex.Printing.Sense.Service.Controllers
             return true;
         }    
 
-        private static readonly Type _declaringType = MethodInfo.GetCurrentMethod().GetType();        
+        private static readonly Type _declaringType = MethodInfo.GetCurrentMethod().DeclaringType;        
     }
 }

@@ -106,7 +106,11 @@ namespace Garvovex.Printing.Sense.Service
             }
             catch (Exception ex)
             {
-                _logMaster.AddServiceLogging(_logManager, GetType(), QSLogLevel.Error, UseCase.Other, 1,
+                if (_logMaster == null)
+                {
+                    Console.WriteLine("Failed to start the service; {0}", ex);
+                }
+                _logMaster?.AddServiceLogging(_logManager, GetType(), QSLogLevel.Error, UseCase.Other, 1,
                     "Failed to start the service", "Unexpected exception while trying to start the service", ex);
                 KillChildren(true);
                 return false;
@@ -142,7 +146,7 @@ namespace Garvovex.Printing.Sense.Service
                 }
                 catch (Exception ex)
                 {
-                    _systemLog.Error("Error trying to scan for existing logs and roll them over", ex);
+                    Container.GetSystemLog(DeclaringType).Error("Error trying to scan for existing logs and roll them over", ex);
                 }
                 _logEntityManager.StartLogListener();
             }
@@ -161,7 +165,7 @@ namespace Garvovex.Printing.Sense.Service
             var actualArgs = args.ToList();
             foreach (string arg in ConfigValues)
             {
-                if (!args.Any(s => s.Contains(arg)))
+                if (!args.Any(s => s == "--" + arg))
                 {
                     actualArgs.Add("--" + arg);
                     actualArgs.Add($"{ConfigValues.Get(arg)}");

@@ -84,6 +84,7 @@ namespace Garvovex.Printing.Sense.Service
                 throw new TimeoutException(
                     $"The service stop request timed out after {Options.TimeoutMsec / 1000} second(s).");
             }
+            _server.Dispose();
         }
     }
 }

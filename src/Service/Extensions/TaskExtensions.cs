@@ -14,7 +14,11 @@ namespace Garvovex.Printing.Sense.Service.Extensions
                 {
                     handler(exception);
                 }
-            }, TaskContinuationOptions.OnlyOnFaulted);
+                else
+                {
+                    t.GetAwaiter().GetResult();
+                }
+            });
         }
     }
 }
