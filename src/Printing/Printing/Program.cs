@@ -110,8 +110,11 @@ namespace Garvovex.Printing.Sense.Service
                 {
                     Console.WriteLine("Failed to start the service; {0}", ex);
                 }
-                _logMaster?.AddServiceLogging(_logManager, GetType(), QSLogLevel.Error, UseCase.Other, 1,
-                    "Failed to start the service", "Unexpected exception while trying to start the service", ex);
+                else
+                {
+                    _logMaster.AddServiceLogging(_logManager, GetType(), QSLogLevel.Error, UseCase.Other, 1,
+                        "Failed to start the service", "Unexpected exception while trying to start the service", ex);
+                }
                 KillChildren(true);
                 return false;
             }
