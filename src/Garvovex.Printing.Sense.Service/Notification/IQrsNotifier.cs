@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
 using Garvovex.Printing.Sense.Domain.Model;
 
 namespace Garvovex.Printing.Sense.Service.Notification
 {
-    public class NotificationEventArgs:EventArgs
-    {        
-        public ExternalChangeInfo ChangeInfo { get; set; }
+    public interface IQrsNotifier
+    {
+        event EventHandler<NotificationEventArgs> NotificationEvent;
+
+        void HandleNotifications(List<ExternalChangeInfo> changeInfos);
+
+        void RegisterPrintingListeners();
+        void Dispose();
+        void UnregisterAllNotifications();
     }
 }
