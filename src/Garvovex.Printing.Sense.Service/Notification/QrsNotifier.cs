@@ -62,8 +62,8 @@ namespace Garvovex.Printing.Sense.Service.Notification
 
         public void RegisterPrintingListeners()
         {
-            RegisterCallbackEvent("PRINTINGSERVICE");
-            RegisterCallbackEvent("SERVERNODECONFIGURATION");
+            RegisterCallbackEvent(QrsNotificationConstants.PrintingServiceSettings);
+            RegisterCallbackEvent(QrsNotificationConstants.ServerNodeConfiguration);
         }
 
         public void UnregisterAllNotifications()

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Garvovex.Printing.Sense.Service.Controllers;
 
 namespace Garvovex.Printing.Sense.Service.ServerMode
 {
@@ -17,7 +18,7 @@ namespace Garvovex.Printing.Sense.Service.ServerMode
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var path = request.RequestUri.AbsolutePath.TrimStart('/');
-            if (!_routerActivator.IsListening && path.StartsWith("printing/export", System.StringComparison.OrdinalIgnoreCase))
+            if (!_routerActivator.IsListening && path.StartsWith(RoutePrefix.PRINTING_ROUTE_PREFIX, System.StringComparison.OrdinalIgnoreCase))
             {
                 var response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
                 {

@@ -42,13 +42,13 @@ namespace Garvovex.Printing.Sense.Service.ServerMode
             {
                 switch (notificationEventArgs.ChangeInfo.ObjectType.ToUpperInvariant())
                 {
-                    case "PRINTINGSERVICE":
+                    case QrsNotificationConstants.PrintingServiceSettings:
                         HandlePrintingServiceSettingsChanged(notificationEventArgs);
                         break;
-                    case "SERVERNODECONFIGURATION":
+                    case QrsNotificationConstants.ServerNodeConfiguration:
                         HandleServerNodeConfigurationChanged(notificationEventArgs);
                         break;
-                    case "REPOSITORY_STARTED":
+                    case QrsNotificationConstants.RepositoryStarted:
                         StartQrsNotification();
                         break;
                 }
