@@ -298,10 +298,10 @@ namespace Garvovex.Printing.Sense.Service
                             innerArgs.Add("--storage-path");
                             innerArgs.Add(path);
                         });
-                        x.AddCommandLineDefinition("proxyurl", expiration =>
+                        x.AddCommandLineDefinition("proxyurl", url =>
                         {
                             innerArgs.Add("--proxy-url");
-                            innerArgs.Add(expiration);
+                            innerArgs.Add(url);
                         });
                         x.AddCommandLineDefinition("logpath", path =>
                         {

@@ -14,7 +14,7 @@ namespace Garvovex.Printing.Sense.Service
         private readonly ILogMaster _logMaster;
         protected static readonly Type DeclaringType = MethodBase.GetCurrentMethod().DeclaringType;
         private HttpSelfHostServer _server;
-        private HttpSetup _httpServer;
+        private HttpSetup _httpSetup;
         protected abstract void OnServerCreated();
 
         protected RestServerBase(
@@ -31,7 +31,7 @@ namespace Garvovex.Printing.Sense.Service
 
         public void Start(HttpSetup httpSetup)
         {
-            _httpServer = httpSetup;
+            _httpSetup = httpSetup;
             try
             {
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
@@ -69,7 +69,7 @@ namespace Garvovex.Printing.Sense.Service
             {
                 throw new TimeoutException("The printing service server timed out.");
             }
-            string msg = $"Printing server listening on {_httpServer.AbsoluteUri}";
+            string msg = $"Printing server listening on {_httpSetup.AbsoluteUri}";
             _logMaster.AddServiceLogging(_logManager, GetType(), QSLogLevel.Info, UseCase.Other, 0, "Success", msg);
         }
 

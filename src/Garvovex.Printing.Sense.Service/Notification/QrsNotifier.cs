@@ -23,28 +23,28 @@ namespace Garvovex.Printing.Sense.Service.Notification
         private readonly IQSLog _log;
         private readonly ConcurrentDictionary<string, Guid> _registeredNotifications;
         private bool _disposing;
-        private readonly ILocalRepositoryClient _environment;
-        private readonly ISettingsHandler _configuration;
+        private readonly ILocalRepositoryClient _localRepositoryClient;
+        private readonly ISettingsHandler _settingsHandler;
 
-        public QrsNotifier(IQSLogManager qsLogManager, ILocalRepositoryClient environment,
-            ISettingsHandler configuration)
+        public QrsNotifier(IQSLogManager qsLogManager, ILocalRepositoryClient localRepositoryClient,
+            ISettingsHandler settingsHandler)
         {
             if (qsLogManager == null)
             {
                 throw new ArgumentNullException(nameof(qsLogManager));
             }
 
-            if (environment == null)
+            if (localRepositoryClient == null)
             {
-                throw new ArgumentNullException(nameof(environment));
+                throw new ArgumentNullException(nameof(localRepositoryClient));
             }
 
-            if (configuration == null)
+            if (settingsHandler == null)
             {
-                throw new ArgumentNullException(nameof(configuration));
+                throw new ArgumentNullException(nameof(settingsHandler));
             }
-            _environment = environment;
-            _configuration = configuration;
+            _localRepositoryClient = localRepositoryClient;
+            _settingsHandler = settingsHandler;
             _log = qsLogManager.GetLogger(Facility.System, DeclaringType);
             _registeredNotifications = new ConcurrentDictionary<string, Guid>();
            
@@ -82,7 +82,7 @@ namespace Garvovex.Printing.Sense.Service.Notification
 
         private string GetCallbackUri()
         {
-            var hostName = _configuration.CurrentService.ServerNodeConfiguration.HostName;
+            var hostName = _settingsHandler.CurrentService.ServerNodeConfiguration.HostName;
             return string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/printing/notified", hostName,
                 4899);
         }
@@ -95,12 +95,12 @@ namespace Garvovex.Printing.Sense.Service.Notification
                 Guid value;
                 if (!_registeredNotifications.TryGetValue(typeName, out value))
                 {
-                    var provideInfoResultTask = _environment.RegisterNotificationEndpoint(typeName, GetCallbackUri());
-                    if (provideInfoResultTask != null)
+                    var registration = _localRepositoryClient.RegisterNotificationEndpoint(typeName, GetCallbackUri());
+                    if (registration != null)
                     {
-                        var pairId = provideInfoResultTask.value;
+                        var handle = registration.value;
 
-                        if (!_registeredNotifications.TryAdd(typeName, pairId))
+                        if (!_registeredNotifications.TryAdd(typeName, handle))
                         {
                             _log.DebugFormat(
                                 "Failed to register notification callback type {0} since it was already registered",
@@ -115,10 +115,10 @@ namespace Garvovex.Printing.Sense.Service.Notification
             }
         }
 
-        private void UnregisterCallback(Guid typename)
+        private void UnregisterCallback(Guid handle)
         {
             CheckDisposed();
-            _environment.UnregisterNotificationHandle(typename.ToString());
+            _localRepositoryClient.UnregisterNotificationHandle(handle.ToString());
         }
 
         public void Dispose()

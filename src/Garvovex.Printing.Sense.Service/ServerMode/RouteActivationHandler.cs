@@ -8,25 +8,25 @@ namespace Garvovex.Printing.Sense.Service.ServerMode
 {
     public class RouteActivationHandler : DelegatingHandler
     {
-        private readonly RouteActivator _routerActivator;
+        private readonly RouteActivator _routeActivator;
 
-        public RouteActivationHandler(RouteActivator routerActivator)
+        public RouteActivationHandler(RouteActivator routeActivator)
         {
-            _routerActivator = routerActivator;
+            _routeActivator = routeActivator;
         }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var path = request.RequestUri.AbsolutePath.TrimStart('/');
-            if (!_routerActivator.IsListening && path.StartsWith(RoutePrefix.PRINTING_ROUTE_PREFIX, System.StringComparison.OrdinalIgnoreCase))
+            if (!_routeActivator.IsListening && path.StartsWith(RoutePrefix.PRINTING_ROUTE_PREFIX, System.StringComparison.OrdinalIgnoreCase))
             {
                 var response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
                 {
                     Content = new StringContent("service disabled")
                 };
-                var tskcs = new TaskCompletionSource<HttpResponseMessage>();
-                tskcs.SetResult(response);
-                return tskcs.Task;
+                var taskCompletionSource = new TaskCompletionSource<HttpResponseMessage>();
+                taskCompletionSource.SetResult(response);
+                return taskCompletionSource.Task;
             }
             return base.SendAsync(request, cancellationToken);
         }

@@ -158,7 +158,7 @@ namespace Garvovex.Printing.Sense.Service.Services
                     var svgUrl = properties["resourceUrl"];
                     var svgDataPath = properties["dataPath"];
 
-                    var node2 = new StaticImageTemplateNode
+                    var shapeNode = new StaticImageTemplateNode
                     {
                         CallContext = _callContext,
                         Url = svgUrl,
@@ -183,10 +183,10 @@ namespace Garvovex.Printing.Sense.Service.Services
 
                     foreach (var prop in properties)
                     {
-                        node2.OutputImageSettings.Properties.Add(prop.Key, prop.Value);
+                        shapeNode.OutputImageSettings.Properties.Add(prop.Key, prop.Value);
                     }
 
-                    children.Add(node2);
+                    children.Add(shapeNode);
                   }
                   break;
 
@@ -205,7 +205,7 @@ namespace Garvovex.Printing.Sense.Service.Services
                       }
                   }
                 
-                  var node1 = new TextNode
+                  var textNode = new TextNode
                     {
                       Text = text,
                       Top = area.Top * _outputHeightPx / _viewportHeightPx,
@@ -220,7 +220,7 @@ namespace Garvovex.Printing.Sense.Service.Services
                       FontScale = _fontScale
                     };
 
-                    children.Add(node1);
+                    children.Add(textNode);
 
                   break;
                 case "sheet":
@@ -243,7 +243,7 @@ namespace Garvovex.Printing.Sense.Service.Services
                       ZIndex = innerObj.Area.ZIndex + sheetZIndex
                     };
 
-                    var node2 = new OfflineChartAsImageTemplateNode
+                    var chartNode = new OfflineChartAsImageTemplateNode
                     {
                       CallContext = _callContext,
                       SnapshotData = innerObj.SnapshotData,
@@ -265,7 +265,7 @@ namespace Garvovex.Printing.Sense.Service.Services
                       LanguageCode = _languageCode,
                       ThemeName = _themeName
                     };
-                    children.Add(node2);
+                    children.Add(chartNode);
                   }
 
                   break;

@@ -257,7 +257,7 @@ namespace Garvovex.Printing.Sense.Service.Services
             var targetAspectRatio = targetWidthInPixel / targetHeightInPixel;
 
             float targetWidthRatio, targetHeightRatio, targetRatio;
-            float targetOffset = 1f;
+            float fontScale = 1f;
             var dpiRatio = (float)targetDpi / srcDpi;
             switch (config.FitCriteria)
             {
@@ -266,13 +266,13 @@ namespace Garvovex.Printing.Sense.Service.Services
                     targetWidthRatio = targetWidthInPixel / srcWidth;
                     targetHeightRatio = targetHeightInPixel / srcHeight;
                     targetRatio = new[] { targetWidthRatio, targetHeightRatio, dpiRatio }.Min();
-                    targetOffset = sourceAspectRatio <= targetAspectRatio ? targetHeightInches / srcHeightInInches : targetWidthInches / srcWidthInInches;
+                    fontScale = sourceAspectRatio <= targetAspectRatio ? targetHeightInches / srcHeightInInches : targetWidthInches / srcWidthInInches;
                     break;
 
                 //fit the available report space, respecting aspects ratio
                 case FitCriteria.BestFitPreserveAspectRatio:
                     targetRatio = sourceAspectRatio <= targetAspectRatio ? targetHeightInPixel / srcHeight : targetWidthInPixel / srcWidth;
-                    targetOffset = sourceAspectRatio <= targetAspectRatio ? targetHeightInches / srcHeightInInches : targetWidthInches / srcWidthInInches;
+                    fontScale = sourceAspectRatio <= targetAspectRatio ? targetHeightInches / srcHeightInInches : targetWidthInches / srcWidthInInches;
                     targetWidthRatio = targetHeightRatio = targetRatio;
                     break;
 
@@ -283,13 +283,13 @@ namespace Garvovex.Printing.Sense.Service.Services
                     targetRatio = isStory
                         ? currentSizeRatio
                         : new[] { dpiRatio, currentSizeRatio }.Min();
-                    targetOffset = sourceAspectRatio <= targetAspectRatio ? targetHeightInches / srcHeightInInches : targetWidthInches / srcWidthInInches;
+                    fontScale = sourceAspectRatio <= targetAspectRatio ? targetHeightInches / srcHeightInInches : targetWidthInches / srcWidthInInches;
                     targetWidthRatio = targetHeightRatio = targetRatio;
                     break;
             }
 
             var adaptedWidth = srcWidth * targetWidthRatio;
-            var adaptedHeightInches = srcHeight * targetHeightRatio;
+            var adaptedHeight = srcHeight * targetHeightRatio;
 
             var pdfDocNode = new PdfDocumentNode
             {
@@ -312,8 +312,8 @@ namespace Garvovex.Printing.Sense.Service.Services
                 targetWidthInPixel,
                 targetHeightInPixel,
                 adaptedWidth,
-                adaptedHeightInches,
-                targetOffset,
+                adaptedHeight,
+                fontScale,
                 config.LocaleInfo,
                 config.ThemeName,
                 isStory);
@@ -383,7 +383,7 @@ namespace Garvovex.Printing.Sense.Service.Services
             var targetWidth = (int)Math.Round(pptWidth * dpiDiff);
             var targetHeight = (int)Math.Round(pptHeight * dpiDiff);
 
-            var prtDocNode = new PowerpointDocumentNode
+            var pptDocNode = new PowerpointDocumentNode
             {
                 PowerpointSettings = new PowerpointSettings
                 {
@@ -391,7 +391,7 @@ namespace Garvovex.Printing.Sense.Service.Services
                     HeightInPoints = targetHeight
                 }
             };
-            var treeWithPptNodes = new Tree(prtDocNode);
+            var treeWithPptNodes = new Tree(pptDocNode);
             var nodeFactory = new PptTreeNodeFactory(callContext, srcDpi, targetDpi, pptWidth, pptHeight, config.LocaleInfo, config.ThemeName, true);
 
             foreach (var c in config.ObjTree.Children)
