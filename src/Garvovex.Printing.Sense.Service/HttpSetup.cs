@@ -1,7 +1,9 @@
 using System;
 using System.IdentityModel.Selectors;
+using System.IdentityModel.Tokens;
 using System.Linq;
 using System.Net.Http.Formatting;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Web.Http;
 using System.Web.Http.SelfHost;
@@ -9,6 +11,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Serialization;
 using Garvovex.Printing.Sense.Service.DesktopMode;
+using Garvovex.Sense.Communication.Security;
 using Garvovex.Sense.Communication.Security.Certificates;
 
 
@@ -64,35 +67,34 @@ namespace Garvovex.Printing.Sense.Service
 
     internal class GarvovexX509CertificateValidator : X509CertificateValidator
     {
-        private readonly Garvovex.Sense.Communication.Security.ICertSetup _certSetup;
+        private readonly ICertSetup _certSetup;
 
-        public GarvovexX509CertificateValidator(Garvovex.Sense.Communication.Security.ICertSetup certSetup)
+        public GarvovexX509CertificateValidator(ICertSetup certSetup)
         {
             _certSetup = certSetup;
         }
 
-        public override void Validate(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        public override void Validate(X509Certificate2 certificate)
         {
             if (certificate == null) throw new ArgumentNullException(nameof(certificate));
-            if (new Garvovex.Sense.Communication.Security.Certificates.DotNetCert(certificate).GetGarvovexExtensionValue() !=
-                Garvovex.Sense.Communication.Security.Certificates.CertType.Client)
+            if (new DotNetCert(certificate).GetGarvovexExtensionValue() != CertType.Client)
             {
-                throw new System.IdentityModel.Tokens.SecurityTokenValidationException("Client certificate invalid!");
+                throw new SecurityTokenValidationException("Client certificate invalid!");
             }
-            var x509Chain = new System.Security.Cryptography.X509Certificates.X509Chain
-            { ChainPolicy = new System.Security.Cryptography.X509Certificates.X509ChainPolicy
-                {RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck}};
+            var x509Chain = new X509Chain
+            { ChainPolicy = new X509ChainPolicy
+                {RevocationMode = X509RevocationMode.NoCheck}};
             if (!x509Chain.Build(certificate))
             {
-                throw new System.IdentityModel.Tokens.SecurityTokenValidationException("Certificate chain can't be build");
+                throw new SecurityTokenValidationException("Certificate chain can't be build");
             }
             var rootCert = _certSetup.RootContainer.Certificate.MicrosoftCertificate;
             var validChain =
-                x509Chain.ChainElements.Cast<System.Security.Cryptography.X509Certificates.X509ChainElement>()
+                x509Chain.ChainElements.Cast<X509ChainElement>()
                     .Any(chainElement => chainElement.Certificate.Thumbprint == rootCert.Thumbprint);
             if (x509Chain.ChainStatus.Length > 0 || !validChain)
             {
-                throw new System.IdentityModel.Tokens.SecurityTokenValidationException("Client certificate invalid!");
+                throw new SecurityTokenValidationException("Client certificate invalid!");
             }
         }
     }

@@ -24,7 +24,6 @@ using Topshelf;
 using Garvovex.Printing.Sense.Mashup;
 using Garvovex.Printing.Sense.Service.Ioc;
 using Garvovex.Sense.Common.Security.Certificates;
-using HttpSetup = Garvovex.Printing.Sense.Service.HttpSetup;
 
 
 namespace Garvovex.Printing.Sense.Service

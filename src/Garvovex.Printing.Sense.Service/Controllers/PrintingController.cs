@@ -71,7 +71,7 @@ namespace Garvovex.Printing.Sense.Service.Controllers
 
 
             UseCase exportRequestType = exportConfig.ImageOutput.OutFormat == OnlineImageType.Png ? UseCase.ExportPng : UseCase.ExportJpg;
-            return RunExport<OnlineExportImageRequest>(_psvc.OnlineExportChartToImage, exportConfig, requestId, exportRequestType);
+            return RunExport(_psvc.OnlineExportChartToImage, exportConfig, requestId, exportRequestType);
         }
 
         [Route("object/image")]
